@@ -31,7 +31,7 @@ internal static class Setup
     /// In test mode the key moves under a separate test branch. Remove deletes it last, so any
     /// earlier failure leaves the installed-programs entry in place.
     /// </summary>
-    private static readonly string Key = Voidmotion.About.Registry(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Title);
+    private static readonly string Key = About.Registry(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Title);
 
     /// <summary>
     /// Exactly what Remove deletes and IsFree checks. Any other file survives and keeps the folder
@@ -55,8 +55,8 @@ internal static class Setup
     {
         // In test mode the enum name becomes a subfolder, created if needed. With a test root of
         // C:\t, the desktop shortcut is C:\t\DesktopDirectory\VOIDMOTION.lnk.
-        string folder = Voidmotion.About.Test == null ? Environment.GetFolderPath(f)
-            : Directory.CreateDirectory(Path.Combine(Voidmotion.About.Test, f.ToString())).FullName;
+        string folder = About.Test == null ? Environment.GetFolderPath(f)
+            : Directory.CreateDirectory(Path.Combine(About.Test, f.ToString())).FullName;
         return Path.Combine(folder, Title + ".lnk");
     }
 
